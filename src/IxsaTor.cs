@@ -9,6 +9,9 @@ using System.Threading;
 using System.Reflection;
 using System.Windows.Forms;
 
+// Tells BootstrapperCore's factory which class Burn runs
+[assembly: BootstrapperApplication(typeof(NorbeVo.IxsaTor))]
+
 namespace NorbeVo 
 {
 	/// <summary>
