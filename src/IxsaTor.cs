@@ -88,7 +88,7 @@ namespace NorbeVo
 					System.Windows.MessageBox.Show(Properties.Resources.RebootPendingWarning, Properties.Resources.RebootRequired, 
 						MessageBoxButton.OK, MessageBoxImage.Exclamation);
 					Engine.Quit(0);
-					break;
+					return;
 			}
 
 			// Work out what type of GUI we want to load depending on the "Display" command line parameter,
