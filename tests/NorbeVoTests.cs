@@ -34,11 +34,11 @@ public class NorbeVoTests
 	}
 
 	/// <summary>
-	/// Detect, then BasicInstallPage's defaults and its Install button
+	/// Detect, then the defaults and the Next button of the page that plans (BasicInstallPage or ConfirmProceedPage)
 	/// </summary>
-	private static ViewModel planInstall(StubEngine engine)
+	private static ViewModel detectAndPlan(StubEngine engine, LaunchAction action)
 	{
-		ViewModel viewModel = start(engine, LaunchAction.Install);
+		ViewModel viewModel = start(engine, action);
 		viewModel.beginDetect();
 		viewModel.setNextActionPlan();
 		viewModel.runNextAction();
@@ -205,12 +205,8 @@ public class NorbeVoTests
 	public void CommandLineUninstallRemovesTheBundle()
 	{
 		StubEngine engine = installedMachine();
-		ViewModel viewModel = start(engine, LaunchAction.Uninstall);
-		viewModel.beginDetect();
+		ViewModel viewModel = detectAndPlan(engine, LaunchAction.Uninstall);
 
-		// ConfirmProceedPage, its Uninstall button, then ProgressPage
-		viewModel.setNextActionPlan();
-		viewModel.runNextAction();
 		viewModel.setNextActionApply();
 
 		Assert.Equal(ViewModel.BootstrapperState.Applied, viewModel.State);
@@ -222,7 +218,7 @@ public class NorbeVoTests
 	public void ApplyInstallsAndReportsProgress()
 	{
 		StubEngine engine = new StubEngine();
-		ViewModel viewModel = planInstall(engine);
+		ViewModel viewModel = detectAndPlan(engine, LaunchAction.Install);
 
 		viewModel.setNextActionApply();
 
@@ -241,7 +237,7 @@ public class NorbeVoTests
 	{
 		StubEngine engine = new StubEngine();
 		engine.FailingPackages["LorvilorMsi64_x64"] = ErrorInstallFailure;
-		ViewModel viewModel = planInstall(engine);
+		ViewModel viewModel = detectAndPlan(engine, LaunchAction.Install);
 
 		viewModel.setNextActionApply();
 
